@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace BtcCommandLineUtility {
@@ -7,6 +8,7 @@ namespace BtcCommandLineUtility {
 	public class ProgressTrackingBinaryReader { 
 		readonly BinaryReader reader;
 		readonly long streamLength;
+		int shownPercent = -1;
 
 	    public ProgressTrackingBinaryReader(BinaryReader reader) { 
 			this.reader = reader;
@@ -24,10 +26,22 @@ namespace BtcCommandLineUtility {
 		 }
 
 		private void CheckSafeToRead(long count) { 
+			if (count > streamLength - reader.BaseStream.Position) { 
+				throw new EndOfStreamException("Unexpected end of file");
+			}
 		}
 
 
 		private void UpdateProgress() { 
+			// An empty stream has no percentage; its first read fails the size check.
+			if (streamLength == 0) { 
+				return;
+			}
+			int percent = (int)(reader.BaseStream.Position * 100 / streamLength);
+			if (percent != shownPercent) { 
+				shownPercent = percent;
+				Console.Error.WriteLine(percent + "%");
+			}
 		}
 
 		public bool IsAtEnd { 
@@ -65,7 +79,7 @@ namespace BtcCommandLineUtility {
 		}
 
 		/// <summary>
-		/// Moves the position only; it can go past the end, and IsAtEnd then reports true.
+		/// Moves the position only, after the size check, so it cannot go past the end.
 		/// </summary>
 		public void SkipBytes(long count) { 
 			CheckSafeToRead(count);

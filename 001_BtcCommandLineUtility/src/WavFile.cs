@@ -164,8 +164,8 @@ namespace BtcCommandLineUtility {
 				if (ReadId(reader) == chunkType) { 
 					return;
 				}
-				// The size is read as unsigned so a value above int.MaxValue is skipped forward
-				// rather than backward.
+				// The size is read as unsigned so a value above int.MaxValue fails the size check
+				// rather than moving backward.
 				var size = (uint)reader.ReadInt32();
 				reader.SkipBytes(size);
 			}
