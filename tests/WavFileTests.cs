@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BtcCommandLineUtility.Tests {
 	public class WavFileTests {
-		internal static byte[] MakeWav(int bitDepth, int numChannels, int numSamples) {
+		static byte[] MakeWav(int bitDepth, int numChannels, int numSamples) {
 			var stream = new MemoryStream();
 			var writer = new BinaryWriter(stream);
 			WavFile.WriteHeader(writer, bitDepth, numSamples, numChannels, 44100, null);
@@ -64,7 +64,7 @@ namespace BtcCommandLineUtility.Tests {
 		}
 
 		[Fact]
-		public void Main_WithoutAPathPrintsTheUsage() {
+		public void Main_WithoutAPathFails() {
 			Assert.Equal(1, Program.Main(new string[0]));
 		}
 
