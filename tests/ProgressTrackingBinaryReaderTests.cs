@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BtcCommandLineUtility.Tests {
 	public class ProgressTrackingBinaryReaderTests {
-		static ProgressTrackingBinaryReader Reader(params byte[] bytes) {
+		internal static ProgressTrackingBinaryReader Reader(params byte[] bytes) {
 			return new ProgressTrackingBinaryReader(new BinaryReader(new MemoryStream(bytes)));
 		}
 

@@ -80,7 +80,7 @@ namespace BtcCommandLineUtility.Tests {
 		public void ReadWavHeader_Rejects(int bitDepth, int numChannels, int numSamples, int offset, int value, string message) {
 			var file = MakeWav(bitDepth, numChannels, numSamples);
 			file[offset] = (byte)value;
-			var reader = new ProgressTrackingBinaryReader(new BinaryReader(new MemoryStream(file)));
+			var reader = ProgressTrackingBinaryReaderTests.Reader(file);
 			var e = Assert.Throws<Exception>(() => WavFile.ReadWavHeader(reader));
 			Assert.Equal(message, e.Message);
 		}
