@@ -35,10 +35,17 @@ namespace BtcCommandLineUtility.Tests {
 		}
 
 		[Theory]
-		[InlineData(16, 2, "2 channels, 44100 Hz, 16 bits per sample, 300 samples")]	// PCM header
-		[InlineData(24, 1, "1 channels, 44100 Hz, 24 bits per sample, 300 samples")]	// extensible header
-		public void Main_PrintsTheHeaderOfAWrittenFile(int bitDepth, int numChannels, string expected) {
-			var (code, output, _) = RunMain(MakeWav(bitDepth, numChannels, 300));
+		[InlineData(16, 2, false, "2 channels, 44100 Hz, 16 bits per sample, 300 samples")]	// PCM header
+		[InlineData(24, 1, false, "1 channels, 44100 Hz, 24 bits per sample, 300 samples")]	// extensible header
+		[InlineData(16, 2, true, "2 channels, 44100 Hz, 16 bits per sample, 300 samples")]
+		public void Main_PrintsTheHeaderOfAWrittenFile(int bitDepth, int numChannels, bool oddChunkBeforeData, string expected) {
+			var file = MakeWav(bitDepth, numChannels, 300);
+			if (oddChunkBeforeData) {
+				// A 3-byte chunk and its pad byte go in just before the PCM header's data chunk.
+				var chunk = new byte[] { (byte)'L', (byte)'I', (byte)'S', (byte)'T', 3, 0, 0, 0, 1, 2, 3, 0 };
+				file = [.. file[..36], .. chunk, .. file[36..]];
+			}
+			var (code, output, _) = RunMain(file);
 			Assert.Equal(0, code);
 			Assert.Equal(expected + Environment.NewLine, output);
 		}

@@ -78,9 +78,9 @@ namespace BtcCommandLineUtility {
 			int bytesPerSample = (bitsPerSample + 7) >> 3;				
 			int blockSize = numCh * bytesPerSample;
 
-			// Brings the reader to the end of the fmt body so the chunk search starts at the next
-			// chunk id.
-			reader.SkipBytes(chunkDataSize - 16);				// any extra bytes defined in the fmt
+			// Brings the reader past the fmt body and its pad byte, if any, so the chunk search
+			// starts at the next chunk id.
+			reader.SkipBytes(chunkDataSize - 16 + (chunkDataSize & 1));				// any extra bytes defined in the fmt
 
 			
 			FindChunk(reader, "data");
@@ -125,8 +125,7 @@ namespace BtcCommandLineUtility {
 			int validBitsPerSample = bitsPerSample >> 3;
 			int blockSize = numCh * validBitsPerSample;
 
-			// The 40-byte minimum covers 16 base bytes, these 8 and the 16-byte SubFormat, with
-			// nothing skipped past it.
+			// The 40-byte minimum covers 16 base bytes, these 8 and the 16-byte SubFormat.
 			reader.SkipBytes(8);				// skip cbSize, wValidBitsPerSample, dwChannelMask
 
 			var bytes = reader.ReadBytes(16);
@@ -134,6 +133,7 @@ namespace BtcCommandLineUtility {
 			if (bytes[0] != 1) { 
 				throw new Exception("Unsupported SubFormat value");
 			}
+			reader.SkipBytes(chunkDataSize - 40 + (chunkDataSize & 1));	// any extra fmt bytes and the pad byte
 
 
 			FindChunk(reader, "data");
@@ -165,9 +165,9 @@ namespace BtcCommandLineUtility {
 					return;
 				}
 				// The size is read as unsigned so a value above int.MaxValue fails the size check
-				// rather than moving backward.
+				// rather than moving backward; an odd size is followed by a pad byte.
 				var size = (uint)reader.ReadInt32();
-				reader.SkipBytes(size);
+				reader.SkipBytes(size + (size & 1L));
 			}
 			
 			throw new Exception("InvalidWaveformFile");				
