@@ -120,17 +120,16 @@ namespace BtcCommandLineUtility {
 				throw new Exception("Unsupported bitsPerSample value");
 			}
 
-			// This is a byte count despite its name; 24 bits gives 3, so stereo makes a 6-byte
-			// block.
-			int validBitsPerSample = bitsPerSample >> 3;
-			int blockSize = numCh * validBitsPerSample;
+			// 24 bits gives 3 bytes, so stereo makes a 6-byte block.
+			int bytesPerSample = bitsPerSample >> 3;
+			int blockSize = numCh * bytesPerSample;
 
 			// The 40-byte minimum covers 16 base bytes, these 8 and the 16-byte SubFormat.
 			reader.SkipBytes(8);				// skip cbSize, wValidBitsPerSample, dwChannelMask
 
-			var bytes = reader.ReadBytes(16);
+			var subFormat = reader.ReadBytes(16);
 			// Only the first SubFormat byte is compared, so any GUID starting with 1 passes.
-			if (bytes[0] != 1) { 
+			if (subFormat[0] != 1) { 
 				throw new Exception("Unsupported SubFormat value");
 			}
 			reader.SkipBytes(chunkDataSize - 40 + (chunkDataSize & 1));	// any extra fmt bytes and the pad byte
@@ -227,7 +226,7 @@ namespace BtcCommandLineUtility {
 				bw.Write(numChannels == 1 ? 0 : 0x3);			// channel mask = spkr_front_center for mono, 0x3 for stereo
 				// KSDATAFORMAT_SUBTYPE_PCM = {1,0x000,0x00100,{0x80,0,0,0xAA,0,0x38,0x9b,0x71}}
 				var guid = new byte[] {1,0,0,0,0,0,16,0,0x80,0,0,0xAA,0,0x38,0x9b,0x71};	
-				bw.Write((byte[])guid);
+				bw.Write(guid);
 
 			}
 
