@@ -132,10 +132,10 @@ namespace BtcCommandLineUtility {
 
 		public int ReadBigEndianInt32() {
             // SWAP_ENDIAN_32(unsign char a,a[0],a[1],a[2],a[3]) ((a[3] << 24) | (a[2] << 16) | (a[1] << 8) | a[0])
-			uint num2 = (uint)ReadInt32();
+			uint value = (uint)ReadInt32();
 			// Reverses the four bytes of the little-endian read; for bytes 12 34 56 78 the result
 			// is 0x12345678.
-			return (int)((((num2 << 0x18) | ((num2 & 0xff00) << 8)) | ((num2 & 0xff0000) >> 8)) | (num2 >> 0x18));
+			return (int)((value << 24) | ((value & 0xff00) << 8) | ((value & 0xff0000) >> 8) | (value >> 24));
 
         }
 
